@@ -34,9 +34,7 @@ namespace StartTorravan
 
                 string riaUrlSubcontext = string.Empty;
                 string clientDirectory = string.Empty;
-                // Relative name, so File.Exists, ZipFile.Read and File.Delete resolve it against
-                // the current working directory rather than against the executable's directory.
-                string fileZipName = "LibreriasTorraVan_x86.zip";
+                string fileZipName = directory + "\\LibreriasTorraVan_x86.zip";
                 string cmdPath = System.Environment.SystemDirectory + "\\cmd.exe";
 
                 escribirlog("user: " + user);
@@ -538,7 +536,7 @@ namespace StartTorravan
                 sb.Append(directory2.Trim()); sb.Append(Logfile);
                 string file = sb.ToString();
                 StreamWriter writer = File.AppendText(file);
-                writer.WriteLine(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss")
+                writer.WriteLine(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss")
                                  + " - " + mensaje);
                 writer.Close();
             }
