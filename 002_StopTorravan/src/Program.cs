@@ -138,9 +138,7 @@ namespace StopTorravan
                 string cFileName = name.ToString();
 
                 StreamWriter sw = File.AppendText(cFileName);
-                // hh is the 12-hour clock with no AM/PM marker, so 09:00 and 21:00 log the same
-                // time.
-                sw.WriteLine(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss") + " - " + mensaje);
+                sw.WriteLine(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss") + " - " + mensaje);
                 sw.Close();
             }
             catch (Exception e) { }
