@@ -46,7 +46,11 @@ sealed class Install : IDisposable
         start.Environment["CERTUTIL_STORE"] = Store;
         foreach (var (key, value) in Environment) start.Environment[key] = value;
         using (var program = Process.Start(start)!)
-            Assert.True(program.WaitForExit(60_000), exe + " did not end");
+            if (!program.WaitForExit(60_000))
+            {
+                program.Kill(entireProcessTree: true);
+                Assert.Fail(exe + " did not end");
+            }
         var log = File.ReadAllText(LogFile).Substring(before);
         foreach (var line in log.Split('\n').Where(l => l.Length > 19 && l[2] == '-' && l[5] == '-'))
         {

@@ -47,14 +47,14 @@ public class StartTorravanTests
     }
 
     [Theory]
-    [InlineData("ProgramFiles", null)]
-    [InlineData("ProgramW6432", "Program Files (x86)")]
-    [InlineData("PROGRAMFILES(X86)", "Program Files")]
-    public void CopiesASuitableInstalledJava(string variable, string? programFiles)
+    [InlineData("ProgramFiles", null, "jdk1.8.0_202")]
+    [InlineData("ProgramW6432", "Program Files (x86)", "jdk-17.0.2")]
+    [InlineData("PROGRAMFILES(X86)", "Program Files", "jre-10.0.2")]
+    public void CopiesASuitableInstalledJava(string variable, string? programFiles, string suitable)
     {
         using var install = new Install("start-java");
         var folder = Path.Combine(install.Top, "Programas");
-        foreach (var java in new[] { "jre1.6.0_45", "jdk1.8.0_202" })
+        foreach (var java in new[] { "jre1.6.0_45", suitable })
         {
             var bin = Directory.CreateDirectory(Path.Combine(folder, "Java", java, "bin")).FullName;
             File.WriteAllText(Path.Combine(bin, "javaw.exe"), java);
@@ -64,8 +64,8 @@ public class StartTorravanTests
 
         var log = install.Run("StartTorravan.exe");
 
-        Assert.Contains("Copiando la carpeta Java ... jdk1.8.0_202", log);
-        Assert.Equal("jdk1.8.0_202", File.ReadAllText(Path.Combine(install.Dir, "LibreriasTorraVan", "bin", "javaw.exe")));
+        Assert.Contains("Copiando la carpeta Java ... " + suitable, log);
+        Assert.Equal(suitable, File.ReadAllText(Path.Combine(install.Dir, "LibreriasTorraVan", "bin", "javaw.exe")));
     }
 
     [Fact]
@@ -73,7 +73,8 @@ public class StartTorravanTests
     {
         using var install = new Install("start-certificate");
         var root = Directory.CreateDirectory(Path.Combine(install.Store, "root")).FullName;
-        File.WriteAllBytes(Path.Combine(root, "anterior.cer"), Certificate());
+        // certutil -v prints each certificate it deletes: more than a pipe holds for 40 of them.
+        for (var i = 0; i < 40; i++) File.WriteAllBytes(Path.Combine(root, "anterior" + i + ".cer"), Certificate());
         var certificate = Certificate();
         Directory.CreateDirectory(Path.Combine(install.Dir, "LibreriasTorraVan"));
         File.WriteAllBytes(Path.Combine(install.Dir, "LibreriasTorraVan", "certificado.cer"), certificate);

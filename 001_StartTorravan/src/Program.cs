@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using Ionic.Zip;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -53,6 +54,7 @@ namespace StartTorravan
                     StreamReader Mensaje = new StreamReader(responseObjGet.GetResponseStream());
 
                     string result = Mensaje.ReadLine();
+                    responseObjGet.Close();
                     escribirlog("Respuesta Apagar: " + result);
                 }
                 catch (Exception ex)
@@ -150,7 +152,8 @@ namespace StartTorravan
 
                                 // Version check examples. "jre1.8.0_281" takes the three
                                 // characters after "jre" ("1.8") and compares 1.8 >= 1.7. "jre8"
-                                // takes one character ("8") and compares 8 >= 7. The jdk branches
+                                // takes the digits after "jre" ("8"), or after "jre-" as in
+                                // "jre-10.0.2" ("10"), and compares 8 >= 7. The jdk branches
                                 // work the same way. A name whose characters after the prefix are
                                 // not numeric makes double.Parse throw, which ends the whole run
                                 // in the outer catch.
@@ -177,7 +180,7 @@ namespace StartTorravan
                                 }
                                 else if (file.Name.IndexOf("jre", 0) >= 0)
                                 {
-                                    if (double.Parse(file.Name.ToString().Substring(file.Name.IndexOf("jre", 0) + 3, 1)) >= double.Parse("7"))
+                                    if (double.Parse(Regex.Match(file.Name, "jre-?(\\d+)").Groups[1].Value) >= double.Parse("7"))
                                     {
 
 
@@ -205,7 +208,7 @@ namespace StartTorravan
                                 }
                                 else if (file.Name.IndexOf("jdk", 0) >= 0)
                                 {
-                                    if (double.Parse(file.Name.ToString().Substring(file.Name.IndexOf("jdk", 0) + 3, 1)) >= double.Parse("7"))
+                                    if (double.Parse(Regex.Match(file.Name, "jdk-?(\\d+)").Groups[1].Value) >= double.Parse("7"))
                                     {
 
 
@@ -274,7 +277,7 @@ namespace StartTorravan
                                     }
                                     else if (file.Name.IndexOf("jre", 0) >= 0)
                                     {
-                                        if (double.Parse(file.Name.ToString().Substring(file.Name.IndexOf("jre", 0) + 3, 1)) >= double.Parse("7"))
+                                        if (double.Parse(Regex.Match(file.Name, "jre-?(\\d+)").Groups[1].Value) >= double.Parse("7"))
                                         {
 
 
@@ -302,7 +305,7 @@ namespace StartTorravan
                                     }
                                     else if (file.Name.IndexOf("jdk", 0) >= 0)
                                     {
-                                        if (double.Parse(file.Name.ToString().Substring(file.Name.IndexOf("jdk", 0) + 3, 1)) >= double.Parse("7"))
+                                        if (double.Parse(Regex.Match(file.Name, "jdk-?(\\d+)").Groups[1].Value) >= double.Parse("7"))
                                         {
 
 
@@ -363,12 +366,12 @@ namespace StartTorravan
                 {
                     // The exit code is read but never logged; success and failure are only
                     // recorded through whatever text the command writes.
-                    process.WaitForExit();
-                    int exitCode = process.ExitCode;
-
-
                     string salida = process.StandardOutput.ReadToEnd();
                     string errores = process.StandardError.ReadToEnd();
+
+
+                    process.WaitForExit();
+                    int exitCode = process.ExitCode;
 
                     if (salida.Length > 0)
                     {
@@ -421,12 +424,12 @@ namespace StartTorravan
                 Process process1 = Process.Start(ps1);
                 using (process1)
                 {
-                    process1.WaitForExit();
-                    int exitCode = process1.ExitCode;
-
-
                     string salida = process1.StandardOutput.ReadToEnd();
                     string errores = process1.StandardError.ReadToEnd();
+
+
+                    process1.WaitForExit();
+                    int exitCode = process1.ExitCode;
 
                     if (salida.Length > 0)
                     {
@@ -586,7 +589,7 @@ namespace StartTorravan
                             // rights. A failure throws to the caller.
                             Environment.SetEnvironmentVariable("JAVA_HOME", environmentPath, EnvironmentVariableTarget.Machine);
                             // update path
-                            environmentVariable = Environment.GetEnvironmentVariable("PATH");
+                            environmentVariable = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine);
                             if (!string.IsNullOrEmpty(environmentVariable))
                             {
                                 // PATH is changed only when it contains neither %JAVA_HOME% nor
@@ -616,7 +619,7 @@ namespace StartTorravan
                             }
 
                         }
-                        return Environment.GetEnvironmentVariable("JAVA_HOME");
+                        return Environment.GetEnvironmentVariable("JAVA_HOME", EnvironmentVariableTarget.Machine);
                     }
                 }
             }

@@ -38,6 +38,7 @@ namespace StopTorravan
                     WebResponse response = request.GetResponse();
                     System.IO.StreamReader rdr = new System.IO.StreamReader(response.GetResponseStream());
                     string json = rdr.ReadLine();
+                    response.Close();
                     escribirlog("Respuesta: " + json);
 
                     escribirlog("Ejecucion Correcta ");
