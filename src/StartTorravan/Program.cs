@@ -109,12 +109,12 @@ namespace StartTorravan
                     // A 32-bit process on 64-bit Windows sees the x86 Program Files here, which
                     // contains "86". In that case the 64-bit folder is read from ProgramW6432
                     // instead.
-                    string pathlava = Environment.GetEnvironmentVariable("ProgramFiles") + "\\Java";
-                    escribirlog("pathjava.." + pathlava);
-                    if (pathlava == "" || pathlava.IndexOf("86") > 0)
+                    string pathJava = Environment.GetEnvironmentVariable("ProgramFiles") + "\\Java";
+                    escribirlog("pathjava.." + pathJava);
+                    if (pathJava == "" || pathJava.IndexOf("86") > 0)
                     {
-                        pathlava = Environment.GetEnvironmentVariable("ProgramW6432") + "\\Java";
-                        escribirlog("pathjava64.." + pathlava);
+                        pathJava = Environment.GetEnvironmentVariable("ProgramW6432") + "\\Java";
+                        escribirlog("pathjava64.." + pathJava);
                     }
 
 
@@ -123,13 +123,13 @@ namespace StartTorravan
                     // Only when this folder is missing is the x86 folder tried. A 64-bit Java
                     // folder that exists but holds no suitable runtime does not fall back to it,
                     // and clientDirectory then stays empty.
-                    if (Directory.Exists(pathlava))
+                    if (Directory.Exists(pathJava))
                     {
 
 
 
                         escribirlog("Existe directorio java..");
-                        var folder = new DirectoryInfo(pathlava);
+                        var folder = new DirectoryInfo(pathJava);
                         DirectoryInfo[] Files = folder.GetDirectories();
                         // The first subfolder that holds bin\javaw.exe and passes the version
                         // check is copied into LibreriasTorraVan, and the search stops there. The
@@ -138,7 +138,7 @@ namespace StartTorravan
                         {
 
 
-                            string JreBinFileTmp = pathlava + "\\" + file.Name + "\\bin\\javaw.exe";
+                            string JreBinFileTmp = pathJava + "\\" + file.Name + "\\bin\\javaw.exe";
 
 
                             if (File.Exists(JreBinFileTmp))
@@ -167,7 +167,7 @@ namespace StartTorravan
 
                                         // Copies over any existing LibreriasTorraVan content,
                                         // overwriting files with the same name.
-                                        DirectoryCopy(pathlava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
+                                        DirectoryCopy(pathJava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
                                         clientDirectory = directory + "\\LibreriasTorraVan\\bin\\";
                                         escribirlog("Copiando la carpeta Java ... " + file.Name);
                                         break;
@@ -186,7 +186,7 @@ namespace StartTorravan
 
 
 
-                                        DirectoryCopy(pathlava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
+                                        DirectoryCopy(pathJava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
                                         clientDirectory = directory + "\\LibreriasTorraVan\\bin\\";
                                         escribirlog("Copiando la carpeta Java ... " + file.Name);
                                         break;
@@ -200,7 +200,7 @@ namespace StartTorravan
 
 
 
-                                        DirectoryCopy(pathlava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
+                                        DirectoryCopy(pathJava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
                                         clientDirectory = directory + "\\LibreriasTorraVan\\bin\\";
                                         escribirlog("Copiando la carpeta Java ... " + file.Name);
                                         break;
@@ -214,7 +214,7 @@ namespace StartTorravan
 
 
 
-                                        DirectoryCopy(pathlava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
+                                        DirectoryCopy(pathJava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
                                         clientDirectory = directory + "\\LibreriasTorraVan\\bin\\";
                                         escribirlog("Copiando la carpeta Java ... " + file.Name);
                                         break;
@@ -230,21 +230,21 @@ namespace StartTorravan
                     else
                     {
                         // Same search as above, run against the 32-bit Program Files folder.
-                        pathlava = Environment.GetEnvironmentVariable("PROGRAMFILES(X86)") + "\\Java";
-                        escribirlog("pathjava862.." + pathlava);
-                        if (Directory.Exists(pathlava))
+                        pathJava = Environment.GetEnvironmentVariable("PROGRAMFILES(X86)") + "\\Java";
+                        escribirlog("pathjava862.." + pathJava);
+                        if (Directory.Exists(pathJava))
                         {
 
 
 
                             escribirlog("Existe directorio java (86)..");
-                            var folder = new DirectoryInfo(pathlava);
+                            var folder = new DirectoryInfo(pathJava);
                             DirectoryInfo[] Files = folder.GetDirectories();
                             foreach (DirectoryInfo file in Files)
                             {
 
 
-                                string JreBinFileTmp = pathlava + "\\" + file.Name + "\\bin\\javaw.exe";
+                                string JreBinFileTmp = pathJava + "\\" + file.Name + "\\bin\\javaw.exe";
 
 
                                 if (File.Exists(JreBinFileTmp))
@@ -264,7 +264,7 @@ namespace StartTorravan
 
 
 
-                                            DirectoryCopy(pathlava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
+                                            DirectoryCopy(pathJava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
                                             clientDirectory = directory + "\\LibreriasTorraVan\\bin\\";
                                             escribirlog("Copiando la carpeta Java ... " + file.Name);
                                             break;
@@ -283,7 +283,7 @@ namespace StartTorravan
 
 
 
-                                            DirectoryCopy(pathlava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
+                                            DirectoryCopy(pathJava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
                                             clientDirectory = directory + "\\LibreriasTorraVan\\bin\\";
                                             escribirlog("Copiando la carpeta Java ... " + file.Name);
                                             break;
@@ -297,7 +297,7 @@ namespace StartTorravan
 
 
 
-                                            DirectoryCopy(pathlava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
+                                            DirectoryCopy(pathJava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
                                             clientDirectory = directory + "\\LibreriasTorraVan\\bin\\";
                                             escribirlog("Copiando la carpeta Java ... " + file.Name);
                                             break;
@@ -311,7 +311,7 @@ namespace StartTorravan
 
 
 
-                                            DirectoryCopy(pathlava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
+                                            DirectoryCopy(pathJava + "\\" + file.Name, directory + "\\LibreriasTorraVan", true);
                                             clientDirectory = directory + "\\LibreriasTorraVan\\bin\\";
                                             escribirlog("Copiando la carpeta Java ... " + file.Name);
                                             break;
@@ -526,17 +526,17 @@ namespace StartTorravan
             string Logfile = "SignneServicetLog_" + DateTime.Now.ToString("dd_MM_yyyy") + ".log";
 
 
-            var directory2 = Path.GetTempPath();
+            var tempPath = Path.GetTempPath();
 
-            var pathFile = directory2 + Logfile;
+            var pathFile = tempPath + Logfile;
 
 
             try
             {
                 // Creates the temp folder if it has been removed, so the append below can succeed.
-                var directory1 = new DirectoryInfo(directory2); if (!directory1.Exists) directory1.Create();
+                var tempDirectory = new DirectoryInfo(tempPath); if (!tempDirectory.Exists) tempDirectory.Create();
                 var sb = new System.Text.StringBuilder();
-                sb.Append(directory2.Trim()); sb.Append(Logfile);
+                sb.Append(tempPath.Trim()); sb.Append(Logfile);
                 string file = sb.ToString();
                 StreamWriter writer = File.AppendText(file);
                 writer.WriteLine(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss")
