@@ -26,14 +26,11 @@ namespace StartTorravan
 
                 // Directory of the running executable, not the current working directory; every
                 // LibreriasTorraVan, certificate and jar path below is built from it.
-                string path = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
-
                 var directory = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
 
                 string user = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
 
 
-                string riaUrlSubcontext = string.Empty;
                 string clientDirectory = string.Empty;
                 string fileZipName = directory + "\\LibreriasTorraVan_x86.zip";
                 string cmdPath = System.Environment.SystemDirectory + "\\cmd.exe";
@@ -57,7 +54,7 @@ namespace StartTorravan
                     responseObjGet.Close();
                     escribirlog("Respuesta Apagar: " + result);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -119,7 +116,6 @@ namespace StartTorravan
 
 
 
-                    string JreBinFile = string.Empty;
                     // Only when this folder is missing is the x86 folder tried. A 64-bit Java
                     // folder that exists but holds no suitable runtime does not fall back to it,
                     // and clientDirectory then stays empty.
@@ -364,14 +360,13 @@ namespace StartTorravan
                 Process process = Process.Start(ps);
                 using (process)
                 {
-                    // The exit code is read but never logged; success and failure are only
-                    // recorded through whatever text the command writes.
+                    // The exit code is not read; success and failure are only recorded through
+                    // whatever text the command writes.
                     string salida = process.StandardOutput.ReadToEnd();
                     string errores = process.StandardError.ReadToEnd();
 
 
                     process.WaitForExit();
-                    int exitCode = process.ExitCode;
 
                     if (salida.Length > 0)
                     {
@@ -429,7 +424,6 @@ namespace StartTorravan
 
 
                     process1.WaitForExit();
-                    int exitCode = process1.ExitCode;
 
                     if (salida.Length > 0)
                     {
@@ -528,7 +522,6 @@ namespace StartTorravan
 
             var tempPath = Path.GetTempPath();
 
-            var pathFile = tempPath + Logfile;
 
 
             try
