@@ -16,16 +16,12 @@ namespace StopTorravan
             try
             {
                 escribirlog("Stop");
-                string s_path;
                 string s_path2;
                 string User;
-                string ZipPath;
-                s_path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
                 s_path2 = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
                 User = (Environment.UserDomainName + "\\" + Environment.UserName);
-                ZipPath = Environment.SystemDirectory + @"\cmd.exe";
 
-                DirectoryInfo x = new DirectoryInfo(s_path2);
+                DirectoryInfo directory = new DirectoryInfo(s_path2);
                 escribirlog("user: " + User);
 
                 try
@@ -43,7 +39,7 @@ namespace StopTorravan
 
                     escribirlog("Ejecucion Correcta ");
                 }
-                catch (Exception exe)
+                catch (Exception)
                 {
                 }
                 escribirlog("Esperando..");
@@ -59,7 +55,7 @@ namespace StopTorravan
                 // Walks every file under the install folder, subfolders included, clearing the
                 // read-only flag before deleting; a failure on one file is swallowed so the rest
                 // are still attempted.
-                foreach (var fi in x.GetFiles("*", SearchOption.AllDirectories))
+                foreach (var fi in directory.GetFiles("*", SearchOption.AllDirectories))
                 {
                     var path = String.Concat(fi.Directory, "\\", fi.Name);
                     var fileInfoCopiado = new FileInfo(path);
@@ -71,7 +67,7 @@ namespace StopTorravan
                                 fileInfoCopiado.IsReadOnly = false;
                                 File.Delete(path);
                          }
-                         catch (Exception execrop)
+                         catch (Exception)
                          {
                          }
                         }
@@ -125,7 +121,6 @@ namespace StopTorravan
             // 05_03_2024.log, so runs on the same day append to one file.
             string fileName = "SignneServicetLog_" + DateTime.Now.ToString("dd_MM_yyyy") + ".log";
             string temp_path = System.IO.Path.GetTempPath();
-            string temp_dir = System.IO.Path.GetTempPath() + fileName;
 
             try
             {
@@ -142,7 +137,7 @@ namespace StopTorravan
                 sw.WriteLine(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss") + " - " + mensaje);
                 sw.Close();
             }
-            catch (Exception e) { }
+            catch (Exception) { }
 
             // Always returns false, even after a successful write; logging errors are swallowed.
             return bEscrito;
